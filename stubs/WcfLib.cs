@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
+using System.Runtime.ExceptionServices;
 using System.ServiceModel.Channels;
 using System.Threading.Tasks;
 
@@ -103,19 +104,16 @@ namespace WcfLib
 
         public event EventHandler ChannelRecreated;
 
-        /// <summary>
-        /// This stand-in's calls go straight to the channel, so it reports no exceptions here.
-        /// </summary>
-        public event EventHandler<Exception> WcfClientExceptionThrown
-        {
-            add { }
-            remove { }
-        }
+        public event EventHandler<Exception> WcfClientExceptionThrown;
 
         protected virtual void CreateServerProxy(Binding binding, EndpointAddress endPoint)
         {
-            ServerProxyInstance = new ChannelFactory<TDirectInterface>(binding, endPoint).CreateChannel();
-            WcfChannel = ServerProxyInstance;
+            var proxy = DispatchProxy.Create<TDirectInterface, ChannelProxy>();
+            var channelProxy = (ChannelProxy)(object)proxy;
+            channelProxy.Channel = new ChannelFactory<TDirectInterface>(binding, endPoint).CreateChannel();
+            channelProxy.Client = this;
+            ServerProxyInstance = proxy;
+            WcfChannel = channelProxy.Channel;
         }
 
         public WcfChannelState GetChannelState()
@@ -154,6 +152,35 @@ namespace WcfLib
             catch (Exception)
             {
                 channel.Abort();
+            }
+        }
+
+        /// <summary>
+        /// Passes each call to the channel. When the call fails other than with a fault from the
+        /// service, it aborts the channel, so ServerProxy makes a new one, and reports the exception
+        /// through WcfClientExceptionThrown before throwing it on.
+        /// </summary>
+        public class ChannelProxy : TypedDynamicProxy
+        {
+            internal TDirectInterface Channel;
+            internal WcfClient<TDirectInterface> Client;
+
+            protected override bool TryInvokeMember(Type interfaceType, string methodName, object[] args, out object result)
+            {
+                try
+                {
+                    result = interfaceType.GetMethod(methodName).Invoke(Channel, args);
+                    return true;
+                }
+                catch (TargetInvocationException ex)
+                {
+                    if (!(ex.InnerException is FaultException))
+                        ((ICommunicationObject)Channel).Abort();
+                    if (Client.WcfClientExceptionThrown != null)
+                        Client.WcfClientExceptionThrown(Client, ex.InnerException);
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    throw;
+                }
             }
         }
     }

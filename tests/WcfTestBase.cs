@@ -47,16 +47,34 @@ namespace Solrovia.Server.ActiveActive.Tests
             return host;
         }
 
-        protected Prioritiser Start(ActiveActiveClass activeActiveClass, IValidateComponentState validator,
-            params int[] portsByPriority)
+        /// <summary>
+        /// The list of components at 127.0.0.1 with priorities 0, 1, ... in the given order.
+        /// </summary>
+        protected static ActiveActivePriorityList List(params int[] portsByPriority)
         {
-            var list = new ActiveActivePriorityList(activeActiveClass, NodeType.Writer);
+            var list = new ActiveActivePriorityList(ActiveActiveClass.Server, NodeType.Writer);
             list.AddRange(portsByPriority.Select((port, priority) =>
                 new KeyValuePair<ActiveActiveComponent, int>(new ActiveActiveComponent("127.0.0.1", port), priority)));
-            var prioritiser = new Prioritiser(list, validator, 1);
+            return list;
+        }
+
+        protected Prioritiser Start(IValidateComponentState validator, params int[] portsByPriority)
+        {
+            var prioritiser = new Prioritiser(List(portsByPriority), validator, 1);
             disposables.Add(prioritiser);
             prioritiser.Start();
             return prioritiser;
+        }
+
+        /// <summary>
+        /// Sets a list that differs from the current one in length, waits until the loop has taken
+        /// it, and leaves no ping pass for a minute after that.
+        /// </summary>
+        protected static void SetListAndStopPinging(Prioritiser prioritiser, ActiveActivePriorityList list)
+        {
+            prioritiser.SetPingFrequency(60);
+            prioritiser.SetPriorityList(list);
+            WaitFor(() => prioritiser.GetActualPriorityList().ComponentStates.Length == list.Count);
         }
 
         protected static void WaitFor(Func<bool> condition)
