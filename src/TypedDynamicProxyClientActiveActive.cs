@@ -59,11 +59,12 @@ namespace Solrovia.Server.ActiveActive
                 throw new WcfException(WcfException.ExceptionCause.NoComponentAvailable);
             }
 
-            bool found = false, channelValid = false;
+            bool found = false;
             var channelErrorCause = "";
 
             foreach (var componentState in componentStates)
             {
+                bool channelValid = false;
                 // Reusing the proxy requires the same component identity as the cached state and
                 // an Open channel. Otherwise the reason is kept for the log line below.
                 if (componentState.IdentityEquals(currentComponentState))
