@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Solrovia.Emcs.MessageBus;
@@ -43,6 +44,16 @@ namespace Solrovia.Server.ActiveActive.Tests
 
             Assert.Equal(WcfException.ExceptionCause.NoComponentAvailable,
                 Assert.Throws<WcfException>(() => NameOfAnswering(client)).Cause);
+        }
+
+        [Fact]
+        public void FailsOnTheFirstCallWithADummyPrioritiser()
+        {
+            var dummy = new DummyPrioritiser(Messaging.NodeType.Reader);
+            var client = new WcfClientActiveActive<IPingComponent>(dummy);
+
+            Assert.Equal(Messaging.NodeType.Reader, dummy.NodeType);
+            Assert.Throws<NotImplementedException>(() => NameOfAnswering(client));
         }
 
         [Fact]
