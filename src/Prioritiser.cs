@@ -508,9 +508,9 @@ namespace Solrovia.Server.ActiveActive
                 object prop;
                 if (orgValidator != null)
                 {
-                    var l = orgValidator.Validate(component, componentSpecificState);
-                    if (l != ComponentValidationResult.Ok)
-                        return l;
+                    var validationResult = orgValidator.Validate(component, componentSpecificState);
+                    if (validationResult != ComponentValidationResult.Ok)
+                        return validationResult;
                 }
 
                 if (componentSpecificState.TryGetValue(ComponentPingState.IS_PRIMARY_SERVER, out prop))
