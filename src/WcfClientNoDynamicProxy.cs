@@ -20,7 +20,7 @@ namespace Solrovia.Server.ActiveActive
 
         protected override void CreateServerProxy(System.ServiceModel.Channels.Binding binding, EndpointAddress endPoint)
         {
-            WcfClientNoDynamicProxy<TDirectInterface>.log.InfoFormat("Starting WCF client for {0}", WcfCommon.FormUri(this.HostName, this.ServerPort, typeof(TDirectInterface)));
+            log.InfoFormat("Starting WCF client for {0}", WcfCommon.FormUri(this.HostName, this.ServerPort, typeof(TDirectInterface)));
             ChannelFactory<TDirectInterface> channelFactory = new ChannelFactory<TDirectInterface>(binding, endPoint);
             this.ServerProxyInstance = channelFactory.CreateChannel();
 
