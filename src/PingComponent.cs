@@ -61,10 +61,10 @@ namespace Solrovia.Server.ActiveActive
                 if (timers.TryGetValue(componentAddress, out timer))
                     timer.Dispose();
 
-                // The due time converts seconds to milliseconds, and a period of -1 turns off
+                // The due time converts seconds to milliseconds, and an infinite period turns off
                 // repetition. The timer therefore fires once unless the next ping replaces it.
                 // Example: a timeout of 30 fires 30000 ms after the last ping.
-                timers[componentAddress] = new Timer(timerCallback, componentAddress, clientInactivityTimeout * 1000, -1);
+                timers[componentAddress] = new Timer(timerCallback, componentAddress, clientInactivityTimeout * 1000, Timeout.Infinite);
             }
 
             var result = new ComponentPingState(FailoverServerStatus.Active, hashCode);
