@@ -98,7 +98,6 @@ namespace Solrovia.Server.ActiveActive
             actualPriorityList = new ActiveActiveComponentStateList(priorityList.Class, priorityList.NodeType,
                 new ActiveActiveComponentState[0]);
 
-            this.validateComponentState = validateComponentState;
             // Wraps the given validator, which may be null, so the primary/standby check runs on
             // every ping. NodeType is already readable here because actualPriorityList exists.
             this.validateComponentState = new TemporaryServerValidator(NodeType, validateComponentState);

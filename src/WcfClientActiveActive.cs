@@ -1,7 +1,7 @@
 /*
  * Exposes a generated proxy that implements the service interface, so callers use ServerProxy as
  * if it were the service while each call goes through a TypedDynamicProxyClientActiveActive
- * object. The generated object is itself that type, which is why both constructors cast it to set
+ * object. The generated object is itself that type, which is why it is cast to set
  * the prioritiser and, optionally, a factory for per-server clients. Channel state is forwarded to
  * the proxy, channel events accept handlers but keep none, and disposing only drops the proxy
  * reference.
@@ -33,7 +33,6 @@ namespace Solrovia.Server.ActiveActive
         {
             // The chained constructor has already created the proxy and given it the prioritiser,
             // so only the client creator is added here.
-            this.dynamicProxy = (TypedDynamicProxyClientActiveActive<TDirectInterface>)(object)this.serverProxyIntercepted;
             // The creator takes a host name and port, the same arguments WcfClientNoDynamicProxy's
             // constructor accepts.
             this.dynamicProxy.WcfClientCreator = wcfClientCreator;
